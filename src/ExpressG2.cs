@@ -176,8 +176,7 @@ namespace BRADEDEX.Download
 
         public Boolean ActiceRace
         {
-            // Always false. The device's race state is held in RaceActive.
-            get { return false; }
+            get { return _b_RaceActive; }
         }
 
         public event EventHandler DownloadFinished;
@@ -372,12 +371,12 @@ namespace BRADEDEX.Download
                     // [12] test version, [13] hardware version, [14..15] country, [16] race flag.
                     if (m_Response.CommandData[0] == 0x00 && m_Response.CommandData.Length == 21)
                     {
-                        // Only the codes 0x00 and 0x05 are mapped. Note that code 0x00 maps to
-                        // Express_G2_Test, not Express_G2, and every other code yields NoDevice.
+                        // Only the codes 0x00 and 0x05 are mapped. Every other code yields
+                        // NoDevice.
                         switch (m_Response.CommandData[1])
                         {
                             case 0x00:
-                                this._o_DeviceType = DeviceType.Express_G2_Test;
+                                this._o_DeviceType = DeviceType.Express_G2;
                                 break;
                             case 0x05:
                                 this._o_DeviceType = DeviceType.FUN_G2;
@@ -838,10 +837,9 @@ namespace BRADEDEX.Download
                     try
                     {
                         // Bytes 1 to 6 hold year, month, day, hour, minute and second in BCD. The
-                        // year decodes to a two-digit value such as 24, and DateTime takes that as
-                        // the year 24, not a year in the current century. Invalid fields make the
+                        // two-digit year is taken in this century. Invalid fields make the
                         // constructor throw, and the exception is passed to the caller.
-                        DateTime retvalue = new DateTime(bcd2hex(Response.CommandData[1]), bcd2hex(Response.CommandData[2]), bcd2hex(Response.CommandData[3]), bcd2hex(Response.CommandData[4]), bcd2hex(Response.CommandData[5]), bcd2hex(Response.CommandData[6]));
+                        DateTime retvalue = new DateTime(2000 + bcd2hex(Response.CommandData[1]), bcd2hex(Response.CommandData[2]), bcd2hex(Response.CommandData[3]), bcd2hex(Response.CommandData[4]), bcd2hex(Response.CommandData[5]), bcd2hex(Response.CommandData[6]));
                         return retvalue;
                     }
                     catch
