@@ -84,8 +84,7 @@ namespace BRADEDEX.Download
 
         private DeviceType _o_DeviceType = DeviceType.NoDevice;
         /// <summary>
-        /// Set only by the two-argument constructor. With the parameterless constructor it keeps
-        /// its default value X86, so the 32-bit helper is used.
+        /// Set by both constructors from the machine's architecture.
         /// </summary>
         private Platform platform;
 
@@ -193,7 +192,7 @@ namespace BRADEDEX.Download
         
         public ExpressG2()
         {
-
+            platform = GetPlatform();
         }
 
         /// <summary>

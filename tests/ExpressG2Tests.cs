@@ -134,6 +134,76 @@ namespace BRADEDEX.Download.Tests
             }
         }
 
+        /// <summary>
+        /// Writes an S-record file of 64 S1 records of 16 bytes, then an S9 record; a damaged file
+        /// has a wrong checksum in its last S1 record.
+        /// </summary>
+        private static String WriteFirmware(String name, Boolean damaged)
+        {
+            List<String> lines = new List<String>();
+            for (int address = 0; address < 1024; address += 16)
+            {
+                byte[] record = new byte[20];
+                record[0] = 19;
+                record[1] = (byte)(address >> 8);
+                record[2] = (byte)address;
+                for (int i = 3; i < 19; i++)
+                {
+                    record[i] = (byte)(address + i);
+                }
+                record[19] = (byte)~record.Take(19).Sum(b => b);
+                lines.Add("S1" + Convert.ToHexString(record));
+            }
+            if (damaged)
+            {
+                lines[lines.Count - 1] = lines[lines.Count - 1].Remove(lines[lines.Count - 1].Length - 2) + "00";
+            }
+            lines.Add("S9030000FC");
+            File.WriteAllLines(name, lines);
+            return name;
+        }
+
+        [Fact]
+        public void DownloadAsyncReportsProgressThenFinished()
+        {
+            using (Device device = new Device(Port))
+            {
+                ExpressG2 g2 = new ExpressG2();
+                g2.COMPort = "COM" + Port;
+                g2.FirmwareFile = WriteFirmware("valid.s19", false);
+                int changes = 0;
+                Boolean error = false;
+                ManualResetEventSlim finished = new ManualResetEventSlim();
+                g2.DownloadStateChanged += (sender, e) => changes++;
+                g2.DownloadFinished += (sender, e) => finished.Set();
+                g2.DownloadError += (sender, e) => error = true;
+
+                Assert.True(g2.DownloadAsync());
+                Assert.True(finished.Wait(TimeSpan.FromSeconds(5)));
+                Assert.True(changes > 0);
+                Assert.False(error);
+                Assert.True(g2.PercentDone >= 99);
+            }
+        }
+
+        [Fact]
+        public void DownloadAsyncOfDamagedFileRaisesError()
+        {
+            using (Device device = new Device(Port))
+            {
+                ExpressG2 g2 = new ExpressG2("COM" + Port, WriteFirmware("damaged.s19", true));
+                ManualResetEventSlim error = new ManualResetEventSlim();
+                Boolean finished = false;
+                g2.DownloadError += (sender, e) => error.Set();
+                g2.DownloadFinished += (sender, e) => finished = true;
+
+                g2.DownloadAsync();
+                Assert.True(error.Wait(TimeSpan.FromSeconds(5)));
+                Thread.Sleep(1000);
+                Assert.False(finished);
+            }
+        }
+
         [Fact]
         public void CommandsFailWithoutDevice()
         {
