@@ -66,7 +66,7 @@ int Download(const char *baudrate, const char *s19file, const char *comport)
     long baud = atol(baudrate);
     while (fgets(line, sizeof line, file)) {
         if ((bytes = record(line)) > 0) {
-            usleep(bytes * 10000000L / (baud > 0 ? baud : 9600));
+            usleep(bytes * 10000000L / baud);
             written += bytes;
         }
     }

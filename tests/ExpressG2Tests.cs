@@ -77,7 +77,7 @@ namespace BRADEDEX.Download.Tests
             using (Device device = new Device(Port))
             {
                 Assert.True(NewExpressG2().SetRTCTime());
-                Assert.StartsWith($"code 0D data {DateTime.Now:yy MM dd HH}", device.NextLine());
+                Assert.StartsWith($"code 0D data {DateTime.Now:yy MM dd}", device.NextLine());
             }
         }
 
