@@ -20,12 +20,19 @@ static unsigned char get(void)
     return b;
 }
 
+static unsigned char checksum(const unsigned char *frame, int length)
+{
+    unsigned char x = 0;
+    for (int i = 0; i < length; i++)
+        x ^= frame[i];
+    return x;
+}
+
 static void answer(unsigned char address, unsigned char code, const unsigned char *data, int n)
 {
     unsigned char frame[260] = {0x41, address, code, (unsigned char)n};
     memcpy(frame + 4, data, n);
-    for (int i = 0; i < n + 4; i++)
-        frame[n + 4] ^= frame[i];
+    frame[n + 4] = checksum(frame, n + 4);
     write(master, frame, n + 5);
 }
 
@@ -64,7 +71,7 @@ int main(int argc, char **argv)
         for (int i = 1; i < 4; i++)
             frame[i] = get();
         int n = frame[3];
-        unsigned char checksum = 0, *data = frame + 4;
+        unsigned char *data = frame + 4;
         for (int i = 0; i <= n; i++)
             data[i] = get();
         printf("code %02X data", frame[2]);
@@ -72,9 +79,7 @@ int main(int argc, char **argv)
             printf(" %02X", data[i]);
         printf("\n");
         fflush(stdout);
-        for (int i = 0; i < n + 4; i++)
-            checksum ^= frame[i];
-        if (checksum != data[n])
+        if (checksum(frame, n + 4) != data[n])
             continue;
 
         unsigned char reply[21] = {0};
