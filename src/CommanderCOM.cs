@@ -56,15 +56,21 @@ namespace BRADEDEX.Communication
         }
 
         /// <summary>
-        /// Reads one frame. Returns null when its checksum is wrong; a TimeoutException is passed
-        /// on when no answer comes.
+        /// Reads one frame. Returns null when no answer comes or its checksum is wrong.
         /// </summary>
         public Command ReceiveCommand()
         {
             byte[] frame = new byte[4];
-            Read(frame, 0, 4);
-            Array.Resize(ref frame, frame[3] + 5);
-            Read(frame, 4, frame.Length - 4);
+            try
+            {
+                Read(frame, 0, 4);
+                Array.Resize(ref frame, frame[3] + 5);
+                Read(frame, 4, frame.Length - 4);
+            }
+            catch
+            {
+                return null;
+            }
             if (Checksum(frame, frame.Length - 1) != frame[frame.Length - 1])
             {
                 return null;

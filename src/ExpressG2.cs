@@ -84,7 +84,7 @@ namespace BRADEDEX.Download
 
         private DeviceType _o_DeviceType = DeviceType.NoDevice;
         /// <summary>
-        /// Set by both constructors from the machine's architecture.
+        /// Set by both constructors from the process's bitness and the machine's architecture.
         /// </summary>
         private Platform platform;
 
@@ -196,11 +196,16 @@ namespace BRADEDEX.Download
         }
 
         /// <summary>
-        /// Uses GetNativeSystemInfo, which reports the architecture of the machine. IA64 falls
+        /// A 32-bit process is X86, since it can load only the 32-bit helper. Otherwise uses
+        /// GetNativeSystemInfo, which reports the architecture of the machine. IA64 falls
         /// through to Unknown.
         /// </summary>
         static Platform GetPlatform()
         {
+            if (!Environment.Is64BitProcess)
+            {
+                return Platform.X86;
+            }
             SYSTEM_INFO si = new SYSTEM_INFO();
             GetNativeSystemInfo(ref si);
 
@@ -250,6 +255,7 @@ namespace BRADEDEX.Download
             // itself always returns true.
             if (result != 0)
             {
+                _tmr_downloadstate.Enabled = false;
                 if (DownloadError != null)
                 {
                     DownloadError(this, new System.EventArgs());
@@ -346,8 +352,7 @@ namespace BRADEDEX.Download
                 // TCID 1000
                 if (Commander_COM.SendCommand(m_GetDeviceData) == false)
                 {
-                    // This return leaves the port open, unlike the other failure paths in this
-                    // method.
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -370,12 +375,15 @@ namespace BRADEDEX.Download
                     // [12] test version, [13] hardware version, [14..15] country, [16] race flag.
                     if (m_Response.CommandData[0] == 0x00 && m_Response.CommandData.Length == 21)
                     {
-                        // Only the codes 0x00 and 0x05 are mapped. Every other code yields
+                        // Only the codes 0x00, 0x02 and 0x05 are mapped. Every other code yields
                         // NoDevice.
                         switch (m_Response.CommandData[1])
                         {
                             case 0x00:
                                 this._o_DeviceType = DeviceType.Express_G2;
+                                break;
+                            case 0x02:
+                                this._o_DeviceType = DeviceType.Express_G2_Test;
                                 break;
                             case 0x05:
                                 this._o_DeviceType = DeviceType.FUN_G2;
@@ -481,6 +489,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_SetUpdateDate) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -490,15 +499,14 @@ namespace BRADEDEX.Download
                 Commander_COM.Close();
                 try
                 {
-                    // Both branches return true, so a reply whose status byte is not zero still
-                    // counts as success. Only a reply that cannot be read returns false.
+                    // Only a reply whose status byte is zero counts as success.
                     if (Response.CommandData[0] == 0x00)
                     {
                         return true;
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -532,6 +540,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_SetUpdateDate) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -545,7 +554,7 @@ namespace BRADEDEX.Download
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -577,6 +586,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_SetUpdateDate) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -590,7 +600,7 @@ namespace BRADEDEX.Download
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -624,6 +634,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_SetRTCCalibration) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -637,7 +648,7 @@ namespace BRADEDEX.Download
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -661,6 +672,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_SetTestReady) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -674,7 +686,7 @@ namespace BRADEDEX.Download
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -698,6 +710,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_TestMemory) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -711,7 +724,7 @@ namespace BRADEDEX.Download
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -752,6 +765,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_SetDeviceData) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -765,7 +779,7 @@ namespace BRADEDEX.Download
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -789,6 +803,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_SetRTCCalibration) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 
@@ -802,7 +817,7 @@ namespace BRADEDEX.Download
                     }
                     else
                     {
-                        return true;
+                        return false;
                     }
                 }
                 catch
@@ -823,15 +838,14 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_GetUpdateDate) == false)
                 {
+                    Commander_COM.Close();
                     // DateTime.MinValue is the value used to signal that nothing was read.
                     return DateTime.MinValue;
                 }
                 
                 Command Response = Commander_COM.ReceiveCommand();
                 Commander_COM.Close();
-                // This line throws if ReceiveCommand returns null, because it is outside the try
-                // block.
-                if (Response.CommandData[0] == 0x00)
+                if (Response != null && Response.CommandData[0] == 0x00)
                 {
                     try
                     {
@@ -878,6 +892,7 @@ namespace BRADEDEX.Download
             {
                 if (Commander_COM.SendCommand(m_ResetDevice) == false)
                 {
+                    Commander_COM.Close();
                     return false;
                 }
                 // No reply is read here. The method returns true as soon as the command has been

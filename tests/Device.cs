@@ -26,6 +26,14 @@ namespace BRADEDEX.Download.Tests
             return _o_process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(3)).GetAwaiter().GetResult();
         }
 
+        /// <summary>
+        /// Stops the stand-in, so that no frame gets an answer.
+        /// </summary>
+        public void Stop()
+        {
+            Process.Start("kill", $"-STOP {_o_process.Id}").WaitForExit();
+        }
+
         public void Dispose()
         {
             _o_process.Kill();

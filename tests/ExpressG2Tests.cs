@@ -32,6 +32,7 @@ namespace BRADEDEX.Download.Tests
 
         [Theory]
         [InlineData(0x00, ExpressG2.DeviceType.Express_G2)]
+        [InlineData(0x02, ExpressG2.DeviceType.Express_G2_Test)]
         [InlineData(0x05, ExpressG2.DeviceType.FUN_G2)]
         [InlineData(0x03, ExpressG2.DeviceType.NoDevice)]
         public void GetDeviceInfoMapsTypeAndRace(int type, ExpressG2.DeviceType expected)
@@ -58,6 +59,10 @@ namespace BRADEDEX.Download.Tests
                 Assert.StartsWith($"code 02 data 01 {DateTime.Now:yy MM dd}", device.NextLine());
 
                 Assert.Equal(DateTime.Today, g2.GetUpdateDate().Date);
+
+                device.Stop();
+                Assert.False(g2.SetUpdateDate(false));
+                Assert.Equal(DateTime.MinValue, g2.GetUpdateDate());
             }
         }
 
@@ -199,6 +204,13 @@ namespace BRADEDEX.Download.Tests
 
                 g2.DownloadAsync();
                 Assert.True(error.Wait(TimeSpan.FromSeconds(5)));
+
+                // A later download must not reach the failed one's events.
+                ExpressG2 next = new ExpressG2("COM" + Port, WriteFirmware("valid.s19", false));
+                ManualResetEventSlim nextFinished = new ManualResetEventSlim();
+                next.DownloadFinished += (sender, e) => nextFinished.Set();
+                next.DownloadAsync();
+                Assert.True(nextFinished.Wait(TimeSpan.FromSeconds(5)));
                 Thread.Sleep(1000);
                 Assert.False(finished);
             }
