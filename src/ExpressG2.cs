@@ -67,11 +67,11 @@ namespace BRADEDEX.Download
         private String _s_s19file;
         private String _s_comport;
         /// <summary>
-        /// Speed used by the native flashing helper. Command traffic uses _s_baudrate_rs232
+        /// Speed used by the native flashing helper. Command traffic uses _i_baudrate_rs232
         /// instead.
         /// </summary>
-        private int _s_baudrate_bootloader =  115200;
-        private Int32 _s_baudrate_rs232 = 9600;
+        private int _i_baudrate_bootloader =  115200;
+        private Int32 _i_baudrate_rs232 = 9600;
         private int _i_percentdone = 0;
         private System.Timers.Timer _tmr_downloadstate = null;
         
@@ -240,14 +240,14 @@ namespace BRADEDEX.Download
 
             if (platform == Platform.X86)
             {
-                result = ExpressG2.Download(Convert.ToString(_s_baudrate_bootloader), _s_s19file, _s_comport);
+                result = ExpressG2.Download(Convert.ToString(_i_baudrate_bootloader), _s_s19file, _s_comport);
                 
             }
             else
             {
                 // X64 and Unknown both land here. The 32-bit and 64-bit helpers are separate DLLs,
                 // so the exports must match the bitness of the host process.
-                result = ExpressG2.Download64(Convert.ToString(_s_baudrate_bootloader), _s_s19file, _s_comport);
+                result = ExpressG2.Download64(Convert.ToString(_i_baudrate_bootloader), _s_s19file, _s_comport);
             }
             
             // The helper reports success as zero. Any other value raises DownloadError, which is
@@ -343,7 +343,7 @@ namespace BRADEDEX.Download
         {
             // The port number is taken from the name: "COM3" becomes 3. The result is cast to
             // byte, so the name must be "COM" followed by digits only.
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_GetDeviceData = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 0x01, CommandData = new byte[0x02]};
 
             Command m_Response, DataResponse;
@@ -455,7 +455,7 @@ namespace BRADEDEX.Download
 
         public Boolean SetUpdateDate(Boolean FacoryReset)
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_SetUpdateDate = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 0x02};
 
             if (FacoryReset == false)
@@ -523,7 +523,7 @@ namespace BRADEDEX.Download
 
         public Boolean SetSeviceDate()
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_SetUpdateDate = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 0x06};
             // Unlike the update date, there is no leading flag byte. The year sent is the current
             // year plus ten.
@@ -571,7 +571,7 @@ namespace BRADEDEX.Download
 
         public Boolean SetRTCTime()
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_SetUpdateDate = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 13};
             m_SetUpdateDate.CommandData = new byte[0x06]{
 														   hex2bcd(Convert.ToByte(Convert.ToString(System.DateTime.Now.Year).Remove(0, 2))),   
@@ -613,7 +613,7 @@ namespace BRADEDEX.Download
 
         public Boolean RTCCalibration(Boolean Start)
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_SetRTCCalibration = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 10};
             if (Start == true)
             {
@@ -661,7 +661,7 @@ namespace BRADEDEX.Download
 
         public Boolean SetTestReady()
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_SetTestReady = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 21};
             m_SetTestReady.CommandData = new byte[0x02]{
 														   0x00,
@@ -699,7 +699,7 @@ namespace BRADEDEX.Download
 
         public Boolean TestMemory()
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_TestMemory = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 16};
             m_TestMemory.CommandData = new byte[0x02]{
 														   0x00,
@@ -737,7 +737,7 @@ namespace BRADEDEX.Download
 
         public Boolean SetDeviceData(String Serialnumber, Byte HWVersion)
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_SetDeviceData = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 20};
             // The serial is forced to six characters. "12345678" becomes "123456" and "123"
             // becomes "000123". An empty string becomes "000000", while a null value throws.
@@ -792,7 +792,7 @@ namespace BRADEDEX.Download
 
         public Boolean SetRTCCalibration(Byte CalibValue)
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_SetRTCCalibration = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 11};
             m_SetRTCCalibration.CommandData = new byte[0x02]{
 														   CalibValue,
@@ -830,7 +830,7 @@ namespace BRADEDEX.Download
 
         public DateTime GetUpdateDate()
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_GetUpdateDate = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 3};
             m_GetUpdateDate.CommandData = new byte[0x02];
 			
@@ -870,7 +870,7 @@ namespace BRADEDEX.Download
 
         public Boolean ResetDevice(Boolean SendResponse, byte RebootTime)
         {
-            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _s_baudrate_rs232);
+            CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_ResetDevice = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 8};
             // The first data byte is inverted relative to the parameter: false sends 1 and true
             // sends 0. RebootTime is passed through unchanged.
