@@ -524,10 +524,10 @@ namespace BRADEDEX.Download
         public Boolean SetSeviceDate()
         {
             CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
-            Command m_SetUpdateDate = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 0x06};
+            Command m_SetServiceDate = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 0x06};
             // Unlike the update date, there is no leading flag byte. The year sent is the current
             // year plus ten.
-            m_SetUpdateDate.CommandData = new byte[0x06]{
+            m_SetServiceDate.CommandData = new byte[0x06]{
 														   hex2bcd(Convert.ToByte(Convert.ToString(System.DateTime.Now.Year + 10).Remove(0, 2))),   
 														   hex2bcd((byte)System.DateTime.Now.Month),
 														   hex2bcd((byte)System.DateTime.Now.Day),
@@ -538,7 +538,7 @@ namespace BRADEDEX.Download
 
             if (Commander_COM.Open())
             {
-                if (Commander_COM.SendCommand(m_SetUpdateDate) == false)
+                if (Commander_COM.SendCommand(m_SetServiceDate) == false)
                 {
                     Commander_COM.Close();
                     return false;
@@ -572,8 +572,8 @@ namespace BRADEDEX.Download
         public Boolean SetRTCTime()
         {
             CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
-            Command m_SetUpdateDate = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 13};
-            m_SetUpdateDate.CommandData = new byte[0x06]{
+            Command m_SetRTCTime = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 13};
+            m_SetRTCTime.CommandData = new byte[0x06]{
 														   hex2bcd(Convert.ToByte(Convert.ToString(System.DateTime.Now.Year).Remove(0, 2))),   
 														   hex2bcd((byte)System.DateTime.Now.Month),
 														   hex2bcd((byte)System.DateTime.Now.Day),
@@ -584,7 +584,7 @@ namespace BRADEDEX.Download
 
             if (Commander_COM.Open())
             {
-                if (Commander_COM.SendCommand(m_SetUpdateDate) == false)
+                if (Commander_COM.SendCommand(m_SetRTCTime) == false)
                 {
                     Commander_COM.Close();
                     return false;
@@ -614,25 +614,25 @@ namespace BRADEDEX.Download
         public Boolean RTCCalibration(Boolean Start)
         {
             CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
-            Command m_SetRTCCalibration = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 10};
+            Command m_RTCCalibration = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 10};
             if (Start == true)
             {
                 // First byte 1 starts calibration and 0 stops it. The second byte is always zero.
-                m_SetRTCCalibration.CommandData = new byte[0x02]{
+                m_RTCCalibration.CommandData = new byte[0x02]{
 														   0x01,
 														   0x00
 														   };
             }
             else
             {
-                m_SetRTCCalibration.CommandData = new byte[0x02]{
+                m_RTCCalibration.CommandData = new byte[0x02]{
 														   0x00,
 														   0x00
 														   };
             }
             if (Commander_COM.Open())
             {
-                if (Commander_COM.SendCommand(m_SetRTCCalibration) == false)
+                if (Commander_COM.SendCommand(m_RTCCalibration) == false)
                 {
                     Commander_COM.Close();
                     return false;
