@@ -346,7 +346,7 @@ namespace BRADEDEX.Download
             CommanderCOM Commander_COM = new CommanderCOM((byte)Convert.ToInt32(_s_comport.Replace("COM", "")), _i_baudrate_rs232);
             Command m_GetDeviceData = new Command {CommandAddress = 1, StartDelemiter = Command.StartDelemiters.A_COMMAND, CommandCode = 0x01, CommandData = new byte[0x02]};
 
-            Command m_Response, DataResponse;
+            Command m_Response;
             if (Commander_COM.Open())
             {
                 // TCID 1000
@@ -415,7 +415,7 @@ namespace BRADEDEX.Download
                         this._s_HardwareVersion = String.Empty;
                         // Formatted as two uppercase hex digits, for example 0x1A gives "1A". The
                         // other fields are taken as raw characters.
-                        this._s_HardwareVersion += Convert.ToString(String.Format("{0:X2}", m_Response.CommandData[13]));
+                        this._s_HardwareVersion += String.Format("{0:X2}", m_Response.CommandData[13]);
 
                         // Länderkennung
                         this._s_CurrentCountry = String.Empty;
@@ -908,7 +908,7 @@ namespace BRADEDEX.Download
         /// </summary>
         private byte hex2bcd(byte b)
         {
-            return (byte)((((byte)(b / 10)) << 4) + b % 10);
+            return (byte)(((b / 10) << 4) + b % 10);
         }
 
         /// <summary>
