@@ -847,18 +847,10 @@ namespace BRADEDEX.Download
                 Commander_COM.Close();
                 if (Response != null && Response.CommandData[0] == 0x00)
                 {
-                    try
-                    {
-                        // Bytes 1 to 6 hold year, month, day, hour, minute and second in BCD. The
-                        // two-digit year is taken in this century. Invalid fields make the
-                        // constructor throw, and the exception is passed to the caller.
-                        DateTime retvalue = new DateTime(2000 + bcd2hex(Response.CommandData[1]), bcd2hex(Response.CommandData[2]), bcd2hex(Response.CommandData[3]), bcd2hex(Response.CommandData[4]), bcd2hex(Response.CommandData[5]), bcd2hex(Response.CommandData[6]));
-                        return retvalue;
-                    }
-                    catch
-                    {
-                        throw;
-                    }
+                    // Bytes 1 to 6 hold year, month, day, hour, minute and second in BCD. The
+                    // two-digit year is taken in this century. Invalid fields make the
+                    // constructor throw, and the exception is passed to the caller.
+                    return new DateTime(2000 + bcd2hex(Response.CommandData[1]), bcd2hex(Response.CommandData[2]), bcd2hex(Response.CommandData[3]), bcd2hex(Response.CommandData[4]), bcd2hex(Response.CommandData[5]), bcd2hex(Response.CommandData[6]));
                 }
                 else
                 {
