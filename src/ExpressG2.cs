@@ -349,14 +349,12 @@ namespace BRADEDEX.Download
             Command m_Response;
             if (Commander_COM.Open())
             {
-                // TCID 1000
                 if (Commander_COM.SendCommand(m_GetDeviceData) == false)
                 {
                     Commander_COM.Close();
                     return false;
                 }
                 
-                // TCID 1001
                 try
                 {
                     m_Response = Commander_COM.ReceiveCommand();
@@ -367,7 +365,6 @@ namespace BRADEDEX.Download
                     return false;
                 }
 
-                // TCID 1002
                 if (m_Response != null)
                 {
                     // The reply is accepted only when the status byte is zero and it holds exactly
